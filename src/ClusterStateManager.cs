@@ -4,9 +4,9 @@ using System.Collections.Immutable;
 using System.Linq;
 using Akka.Actor;
 using Akka.Cluster;
-using Akka.Cluster.ClusterEvent;
+using static Akka.Cluster.ClusterEvent;
 using Akka.Dispatch;
-using Petabridge.Cmd.Cluster.ClusterCmdMsgs;
+using static Petabridge.Cmd.Cluster.ClusterCmdMsgs;
 
 namespace Petabridge.Cmd.Cluster
 {
@@ -78,8 +78,8 @@ namespace Petabridge.Cmd.Cluster
 
                 if (self == null)
                 {
-                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isError: true,
-                        errPayload: new Dictionary<string, string[]>
+                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isFinal: true,
+                        payload: new Dictionary<string, string[]>
                         {
                             {
                                 "address", new[]{_cluster.SelfAddress.ToString()}
@@ -88,7 +88,7 @@ namespace Petabridge.Cmd.Cluster
                 }
                 else
                 {
-                    Sender.Tell(new CommandResponse(ClusterMemberFormatter.ToPrettyPrint(self, unreachable), isError: true));
+                    Sender.Tell(new CommandResponse(ClusterMemberFormatter.ToPrettyPrint(self, unreachable), isFinal: true));
                 }
             });
 
@@ -96,8 +96,8 @@ namespace Petabridge.Cmd.Cluster
             {
                 if (_cluster.State.Members.IsEmpty)
                 {
-                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isError: true,
-                        errPayload: new Dictionary<string, string[]>
+                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isFinal: true,
+                        payload: new Dictionary<string, string[]>
                         {
                             {
                                 "address", new[]{_cluster.SelfAddress.ToString()}
@@ -149,7 +149,7 @@ namespace Petabridge.Cmd.Cluster
                     {
                         var isUnreachable = _cluster.State.Unreachable.Any(x => x.Address.Equals(m.Address));
                         Sender.Tell(new CommandResponse(ClusterMemberFormatter.ToPrettyPrint(m, isUnreachable),
-                            isError: false, errPayload: new Dictionary<string, string[]>
+                            isFinal: false, payload: new Dictionary<string, string[]>
                             {
                                 { "address", new []{m.Address.ToString()} },
                                 { "role", m.Roles.ToArray() }
@@ -169,8 +169,8 @@ namespace Petabridge.Cmd.Cluster
             {
                 if (_cluster.State.Members.IsEmpty)
                 {
-                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isError: true,
-                        errPayload:
+                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isFinal: true,
+                        payload:
                         new Dictionary<string, string[]>
                         {
                             {
@@ -189,8 +189,8 @@ namespace Petabridge.Cmd.Cluster
                 if (_cluster.State.Members.IsEmpty)
                 {
                     Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.",
-                        isError: true,
-                        errPayload: new Dictionary<string, string[]>
+                        isFinal: true,
+                        payload: new Dictionary<string, string[]>
                         {
                             {
                                 "address", new[]{_cluster.SelfAddress.ToString()}
@@ -265,8 +265,8 @@ namespace Petabridge.Cmd.Cluster
             {
                 if (_cluster.State.Members.IsEmpty)
                 {
-                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isError: true,
-                        errPayload: new Dictionary<string, string[]>
+                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isFinal: true,
+                        payload: new Dictionary<string, string[]>
                         {
                             {
                                 "address", new[]{_cluster.SelfAddress.ToString()}
@@ -307,8 +307,8 @@ namespace Petabridge.Cmd.Cluster
             {
                 if (_cluster.State.Members.IsEmpty)
                 {
-                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isError: true,
-                        errPayload: new Dictionary<string, string[]>
+                    Sender.Tell(new CommandResponse($"Cluster member {_cluster.SelfAddress} is currently not a member of a cluster. Execute a `cluster join` command to have it join one.", isFinal: true,
+                        payload: new Dictionary<string, string[]>
                         {
                             {
                                 "address", new[]{_cluster.SelfAddress.ToString()}
