@@ -25,6 +25,7 @@ namespace ExampleHost
                 akka.remote.dot-netty.tcp.hostname = 127.0.0.1
                 akka.remote.dot-netty.tcp.port = {int.Parse(args[0])}
                 akka.cluster.roles = [{roles}]
+                # Ctrl+C is handled below; Akka's own hook would shut the node down on it.
                 akka.coordinated-shutdown.run-by-clr-shutdown-hook = off
                 akka.cluster.downing-provider-class = """"");
             var system = ActorSystem.Create("MyActorSystem", config);
