@@ -79,6 +79,9 @@ namespace ClusterCommandTests
             AwaitCondition(() => Akka.Cluster.Cluster.Get(Sys).State.Members.Count(m => m.Status == MemberStatus.Up) == 1 + _otherNodes.Count);
         }
 
+        /// <summary>
+        /// Has the first node join itself, then a second node join it.
+        /// </summary>
         private Address StartSecondNode()
         {
             Join(_handler);
