@@ -354,10 +354,10 @@ namespace Petabridge.Cmd.Cluster
                     return;
                 }
 
-                // True when every target shares this system's name; despite the name, the join is
-                // refused when this is false.
-                var differentActorSystem = j.Nodes.All(x => x.System.Equals(Context.System.Name));
-                if (!differentActorSystem)
+                // True when every target shares this system's name; the join is refused when this
+                // is false.
+                var sameActorSystem = j.Nodes.All(x => x.System.Equals(Context.System.Name));
+                if (!sameActorSystem)
                 {
                     var notMatchingActorSystem = j.Nodes.Where(x => !x.System.Equals(Context.System.Name));
                     Sender.Tell(new ErroredCommandResponse($"All nodes must have the same ActorSystem name in a cluster. Found [{string.Join(",", notMatchingActorSystem)}] which do not share the name of this node [{Context.System.Name}].", true));
