@@ -156,9 +156,9 @@ namespace Petabridge.Cmd.Cluster
                         var statusFilter = new List<MemberStatus>();
                         foreach (var status in statusTypes)
                         {
-                            if (TryGetMemberStatus(status, out var debugStatus))
+                            if (TryGetMemberStatus(status, out var memberStatus))
                             {
-                                statusFilter.Add(debugStatus);
+                                statusFilter.Add(memberStatus);
                             }
                             else
                             {
