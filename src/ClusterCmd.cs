@@ -254,12 +254,8 @@ namespace Petabridge.Cmd.Cluster
 
             Process(ClusterCmd.TailDef.Name, command =>
             {
-                // Context is only valid on the actor's own thread; it is captured once here and
-                // used for the child spawn.
-                var c = Context;
-
                 // create a child actor per tail command
-                c.ActorOf(Props.Create(() => new ClusterTailActor(Sender)), name: $"tail-{_tailActorCount++}");
+                Context.ActorOf(Props.Create(() => new ClusterTailActor(Sender)), name: $"tail-{_tailActorCount++}");
             });
 
             // Catch-all for any remaining Command, so unmatched commands still go through
